@@ -238,7 +238,7 @@ public sealed class RelayClient
             WebSocketReceiveResult res;
             do
             {
-                res = await ws.ReceiveAsync(buffer, ct);
+                res = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 if (res.MessageType == WebSocketMessageType.Close)
                 {
                     LastError = "Sunucu bağlantıyı kapattı (" + res.CloseStatus + (string.IsNullOrEmpty(res.CloseStatusDescription) ? "" : ": " + res.CloseStatusDescription) + ")";
@@ -325,7 +325,7 @@ public sealed class RelayClient
         await _sendLock.WaitAsync(ct);
         try
         {
-            await ws.SendAsync(bytes, WebSocketMessageType.Text, true, ct);
+            await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct);
         }
         finally
         {

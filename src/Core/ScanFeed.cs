@@ -279,7 +279,7 @@ public sealed class FeedService : IDisposable
             // A missing Content-Length counts as 0 and passes this check; the read loop below
             // enforces the size limit for chunked or unlabeled bodies.
             if ((resp.Content.Headers.ContentLength ?? 0) > FeedParser.MaxBytes) return false;
-            await using var s = await resp.Content.ReadAsStreamAsync(ct);
+            using var s = await resp.Content.ReadAsStreamAsync(ct);
             using var ms = new MemoryStream();
             var buf = new byte[8192]; int n;
             while ((n = await s.ReadAsync(buf, ct)) > 0)

@@ -191,7 +191,7 @@ public sealed class SupportService : IDisposable
                 return new SupportResult(true, message2.Length > 0 ? message2 : "Bildiriminiz alındı.");
             // A 422 always asks the caller to fetch the form again, even when the body does not
             // set "yenile".
-            return new SupportResult(false, message2.Length > 0 ? message2 : "Bildirim gönderilemedi (" + (int)resp.StatusCode + ").", refresh || resp.StatusCode == HttpStatusCode.UnprocessableEntity);
+            return new SupportResult(false, message2.Length > 0 ? message2 : "Bildirim gönderilemedi (" + (int)resp.StatusCode + ").", refresh || resp.StatusCode == (HttpStatusCode)422);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or IOException or UriFormatException)
         {
@@ -210,7 +210,7 @@ public sealed class SupportService : IDisposable
         // A declared length over the limit is rejected before reading. Bodies without a length are
         // checked while streaming.
         if (resp.Content.Headers.ContentLength is { } len && len > max) return null;
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var ms = new MemoryStream();
         var buf = new byte[4096];
         int n;
