@@ -32,7 +32,7 @@ public sealed class TrayApp : ApplicationContext
     private Task _queue = Task.CompletedTask; // barkodlar geliş sırasıyla, tek tek
     private bool _paired;
     private bool? _ready;                    // telefona son bildirilen hedef durumu
-    private DateTime _active = DateTime.Now;  // son barkod/eşleştirme etkinliği
+    internal DateTime LastActivity = DateTime.Now;  // son barkod/eşleştirme etkinliği
     private bool _exiting;
 
     public TrayApp(AppConfig cfg)
@@ -89,10 +89,10 @@ public sealed class TrayApp : ApplicationContext
             if (l != Link.Online) { _paired = false; Window.ShowJoin(null); Window.ShowDevice(null); }
             ShowStatus();
         });
-        Relay.JoinRequested += device => Post(() => { _active = DateTime.Now; Window.ShowJoin(device); });
+        Relay.JoinRequested += device => Post(() => { LastActivity = DateTime.Now; Window.ShowJoin(device); });
         Relay.ClientJoined += device => Post(() =>
         {
-            _active = DateTime.Now;
+            LastActivity = DateTime.Now;
             _paired = true;
             _ready = null;
             Window.ShowDevice(device);
@@ -142,7 +142,7 @@ public sealed class TrayApp : ApplicationContext
 
     private void Answer(string type)
     {
-        _active = DateTime.Now;
+        LastActivity = DateTime.Now;
         Window.ShowJoin(null);
         _ = Relay.SendAsync(new { type });
     }
@@ -150,7 +150,7 @@ public sealed class TrayApp : ApplicationContext
     private async Task TypeAsync(Task previous, int id, string code)
     {
         await previous;
-        _active = DateTime.Now;
+        LastActivity = DateTime.Now;
         string durum;
         if (!Keys.IsTargetReady()) durum = Status.UyapNotReady;
         else
@@ -174,7 +174,7 @@ public sealed class TrayApp : ApplicationContext
     private void Tick()
     {
         if (_paired) CheckTarget();
-        if (_feed.IdleMinutes > 0 && !Relay.Sleeping && DateTime.Now - _active >= TimeSpan.FromMinutes(_feed.IdleMinutes))
+        if (_feed.IdleMinutes > 0 && !Relay.Sleeping && DateTime.Now - LastActivity >= TimeSpan.FromMinutes(_feed.IdleMinutes))
             _ = PauseAsync();
     }
 
@@ -188,7 +188,7 @@ public sealed class TrayApp : ApplicationContext
     private void TogglePause()
     {
         if (!Relay.Sleeping) { _ = PauseAsync(); return; }
-        _active = DateTime.Now;
+        LastActivity = DateTime.Now;
         Relay.Wake();
         ShowStatus();
     }

@@ -7,7 +7,7 @@
 //          /relay                  the relay: rooms by code, one host and one phone each
 //  phone: dotnet Site.dll phone ws://127.0.0.1:5080/relay CODE DEVICE [BARCODE ...]
 //          joins CODE, waits to be accepted, sends the barcodes, prints every message, and ends
-//          once each barcode has its result.
+//          once each barcode has its result (at once when it is given none).
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
@@ -201,7 +201,7 @@ static class Phone
         var me = new Peer(ws);
         async Task Send(object message) { Console.WriteLine("> " + JsonSerializer.Serialize(message)); await me.SendAsync(message); }
         await Send(new { type = "client_join", code, device });
-        var results = 0;
+        var results = -1;   // "joined" counts as the first answer
         while (await me.ReceiveAsync() is { } msg)
         {
             Console.WriteLine("< " + msg.ToJsonString());
@@ -210,6 +210,7 @@ static class Phone
                 case "rejected": return 1;
                 case "joined":
                     for (var i = 0; i < barcodes.Length; i++) await Send(new { type = "barcode", id = i + 1, code = barcodes[i] });
+                    if (++results == barcodes.Length) return 0;
                     break;
                 case "result" when ++results == barcodes.Length: return 0;
             }
