@@ -34,16 +34,20 @@ public sealed class RuleTests
         Assert.Equal("https://syroria.com", defaults.SiteUrl());
         Assert.Equal("https://syroria.com/barkod/?besleme=1", defaults.FeedUrl());
 
-        defaults.KeyMode = "vk";
-        defaults.KeyModeChosen = true;
-        defaults.ProxyUrl = "http://proxy.test:8080";
-        defaults.Save();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, """{ "ProxyUrl": "http://proxy.test:8080", "RelayUrl": "wss://relay.test/r" }""");
         var cfg = AppConfig.Load(["--page", "http://localhost:5080/barkod/", "--relay", "ws://localhost:5080/relay", "--proxy"], path);
         Assert.Equal("http://localhost:5080", cfg.SiteUrl());
         Assert.Equal("http://localhost:5080/barkod/?besleme=1", cfg.FeedUrl());
         Assert.Equal("ws://localhost:5080/relay", cfg.RelayUrl);
         Assert.Equal("http://proxy.test:8080", cfg.ProxyUrl);   // a flag without its value changes nothing
-        Assert.Equal(("vk", true), (cfg.KeyMode, cfg.KeyModeChosen));
+
+        cfg.KeyMode = "vk";
+        cfg.KeyModeChosen = true;
+        cfg.Save();
+        var saved = AppConfig.Load([], path);
+        Assert.Equal(("vk", true), (saved.KeyMode, saved.KeyModeChosen));
+        Assert.Equal(("wss://relay.test/r", "https://syroria.com"), (saved.RelayUrl, saved.SiteUrl()));   // overrides are not kept
 
         File.WriteAllText(path, "{ bozuk");
         Assert.Equal("paste", AppConfig.Load([], path).KeyMode);

@@ -39,10 +39,15 @@ public sealed class AppConfig
         return cfg;
     }
 
+    /// <summary>Kullanıcının seçimlerini yazar; adresler dosyadaki gibi kalır (komut satırı kalıcı değildir).</summary>
     public void Save()
     {
+        var stored = Load([], _path);
+        stored.KeyMode = KeyMode;
+        stored.KeyModeChosen = KeyModeChosen;
+        stored.InfoSeen = InfoSeen;
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(_path, JsonSerializer.Serialize(stored, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>Sayfa adresinin şema + host (+ port) kısmı.</summary>

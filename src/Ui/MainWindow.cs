@@ -63,7 +63,7 @@ internal sealed class MainWindow : Form, IMessageFilter
 
         _nav.Controls.Add(new Label
         {
-            Text = "AdaletPortal Asistan", Font = Theme.Font(13f, FontStyle.Bold), ForeColor = Color.White,
+            Text = "AdaletPortal Asistan", Font = Theme.Font(12f, FontStyle.Bold), ForeColor = Color.White,
             BackColor = Color.Transparent, Bounds = new Rectangle(18, 20, 200, 28),
         });
         _nav.Controls.Add(new Label

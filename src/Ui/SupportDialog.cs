@@ -80,7 +80,7 @@ internal sealed class SupportDialog : Form
             _answer = Add(new TextBox { MaxLength = 20 }, 24, 10);
         }
         if (_form.AllowDiagnostics)
-            _diagnose = Add(new CheckBox { Text = "Tanılama bilgisi ekle (sürüm, işletim sistemi, bağlantı durumu)", Checked = true }, 24);
+            _diagnose = Add(new CheckBox { Text = "Tanılama bilgisi ekle (sürüm, sistem, bağlantı durumu)", Checked = true }, 24);
         _note = Add(new Label { ForeColor = Theme.Bad }, 40);
         _send = Add(new FlatButton("Gönder", primary: true), 36);
         _send.Click += async (_, _) => await SendAsync();
@@ -95,6 +95,7 @@ internal sealed class SupportDialog : Form
         if (_message.Text.Trim().Length < _form.MinMessage) { _note!.Text = $"Mesaj en az {_form.MinMessage} karakter olmalıdır."; return; }
         if (_answer != null && _answer.Text.Trim().Length == 0) { _note!.Text = "Doğrulama sorusunu yanıtlayın."; return; }
 
+        _note!.Text = "";
         _send!.Enabled = false;
         var result = await _service.SendAsync(
             _fields.ToDictionary(p => p.Key.Key, p => p.Value.Text.Trim()), _message.Text.Trim(),
