@@ -57,9 +57,9 @@ internal sealed class NavItem : Control
         int fill = Selected ? 46 : _hover || Focused ? 26 : 0;
         if (fill > 0)
         {
-            using var hit = Theme.Rounded(r);
+            using var highlight = Theme.Rounded(r);
             using var surf = new SolidBrush(Color.FromArgb(fill, 0xFF, 0xFF, 0xFF));
-            g.FillPath(surf, hit);
+            g.FillPath(surf, highlight);
         }
 
         var shown = Selected ? Color.White : Color.FromArgb(235, 0xFF, 0xFF, 0xFF);
@@ -196,12 +196,12 @@ internal sealed class TickerBar : Control
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
-        Layout_();
+        ComputeLayout();
         // Title width changes on resize, so the current item restarts from the new right edge.
         StartItem();
     }
 
-    private void Layout_()
+    private void ComputeLayout()
     {
         int h = Height;
         _chip = new Rectangle(8, 8, 132, h - 16);
@@ -228,7 +228,7 @@ internal sealed class TickerBar : Control
             _timeW = g.MeasureString(cur.Time, saat, int.MaxValue, StringFormat.GenericTypographic).Width + 12f;
             _width = _timeW + g.MeasureString(cur.Title, baslik, int.MaxValue, StringFormat.GenericTypographic).Width;
         }
-        if (_title.Width == 0) Layout_();
+        if (_title.Width == 0) ComputeLayout();
         // The text starts just past the right edge of the text area and scrolls in from there.
         _x = _title.Width;
         UpdateSpeed();
@@ -316,7 +316,7 @@ internal sealed class TickerBar : Control
 
         // A paint can arrive before the first resize, so the layout is computed here if it is
         // still empty.
-        if (_chip.Width == 0) Layout_();
+        if (_chip.Width == 0) ComputeLayout();
 
         var bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         using (var path = Theme.Rounded(bounds, 10))
@@ -357,10 +357,10 @@ internal sealed class TickerBar : Control
                 LineAlignment = StringAlignment.Center,
                 FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip,
             };
-            const float parantezOnce = 4f;
+            const float timeSlack = 4f;
             float off = _title.X + _x;
             g.DrawString(cur.Time, saat, muted,
-                new RectangleF(off, 0f, _timeW + parantezOnce, Height), format);
+                new RectangleF(off, 0f, _timeW + timeSlack, Height), format);
             g.DrawString(cur.Title, baslik, fg,
                 new RectangleF(off + _timeW, 0, _width - _timeW + 40f, Height), format);
         }
@@ -376,13 +376,13 @@ internal sealed class TickerBar : Control
         g.Restore(state);
 
         // Yazı alanının iki kenarında solma.
-        float fade = 22;
+        const int fade = 22;
         using (var a = new System.Drawing.Drawing2D.LinearGradientBrush(
-            new Rectangle(_title.X, 1, (int)fade, Height - 2), Theme.Surface, Color.FromArgb(0, Theme.Surface), 0f))
+            new Rectangle(_title.X, 1, fade, Height - 2), Theme.Surface, Color.FromArgb(0, Theme.Surface), 0f))
             g.FillRectangle(a, _title.X, 1, fade, Height - 2);
         using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(
-            new Rectangle(_title.Right - (int)fade, 1, (int)fade, Height - 2), Color.FromArgb(0, Theme.Surface), Theme.Surface, 0f))
-            g.FillRectangle(b, _title.Right - (int)fade, 1, fade, Height - 2);
+            new Rectangle(_title.Right - fade, 1, fade, Height - 2), Color.FromArgb(0, Theme.Surface), Theme.Surface, 0f))
+            g.FillRectangle(b, _title.Right - fade, 1, fade, Height - 2);
 
         DrawButton(g, _prev, -1);
         DrawButton(g, _next, 1);
@@ -393,11 +393,11 @@ internal sealed class TickerBar : Control
     {
         using var frame = new Pen(Theme.Line, 1.5f);
         g.DrawEllipse(frame, r.X, r.Y, r.Width - 1, r.Height - 1);
-        using var halka = new Pen(Theme.Text, 1.8f)
+        using var chevron = new Pen(Theme.Text, 1.8f)
         { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round };
         int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
         // A chevron whose point faces `dir`: -1 draws a left arrow, 1 a right arrow.
-        g.DrawLines(halka, [new Point(cx - dir * 2, cy - 4), new Point(cx + dir * 2, cy), new Point(cx - dir * 2, cy + 4)]);
+        g.DrawLines(chevron, [new Point(cx - dir * 2, cy - 4), new Point(cx + dir * 2, cy), new Point(cx - dir * 2, cy + 4)]);
     }
 
     protected override void Dispose(bool disposing)
@@ -416,8 +416,7 @@ internal sealed class CodeLabel : Label
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-        int unt = 0;
-        var styledFont = Font;
+        int x = 0;
         var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
 
         // Each character is measured and drawn on its own so `Tracking` px can be added between
@@ -425,11 +424,11 @@ internal sealed class CodeLabel : Label
         foreach (char c in Text)
         {
             var piece = c.ToString();
-            var s = TextRenderer.MeasureText(e.Graphics, piece, styledFont, new Size(int.MaxValue, int.MaxValue),
+            var s = TextRenderer.MeasureText(e.Graphics, piece, Font, new Size(int.MaxValue, int.MaxValue),
                 TextFormatFlags.NoPadding);
             // 4 px of slack keeps ClearType edges from clipping the glyph.
-            TextRenderer.DrawText(e.Graphics, piece, styledFont, new Rectangle(unt, 0, s.Width + 4, Height), ForeColor, flags);
-            unt += s.Width + Tracking;
+            TextRenderer.DrawText(e.Graphics, piece, Font, new Rectangle(x, 0, s.Width + 4, Height), ForeColor, flags);
+            x += s.Width + Tracking;
         }
     }
 }
@@ -524,12 +523,12 @@ public sealed class InfoForm : Form
         // The scroll area is sized to the stacked cards plus 8 px, so the last card can be
         // scrolled fully into view.
         panel.AutoScrollMinSize = new Size(0, y + 8);
-        var olundu = new FlatButton("Anladım", primary: true) { Bounds = new Rectangle(24, 660, 512, 44) };
-        olundu.Click += (_, _) => Close();
-        AcceptButton = olundu;
+        var okButton = new FlatButton("Anladım", primary: true) { Bounds = new Rectangle(24, 660, 512, 44) };
+        okButton.Click += (_, _) => Close();
+        AcceptButton = okButton;
         // The same button serves as accept and cancel, so both Enter and Esc close the dialog.
-        CancelButton = olundu;
-        Controls.AddRange([masthead, panel, olundu]);
+        CancelButton = okButton;
+        Controls.AddRange([masthead, panel, okButton]);
     }
 
     private static int Block(Panel parent, int y, string title, string[] lines)
@@ -547,13 +546,13 @@ public sealed class InfoForm : Form
         {
             // Height is measured with word wrap at about the label width; each label gets 4 px of
             // extra height and 10 px of gap below it.
-            var ife = TextRenderer.MeasureText(line, Theme.Font(9.5f), new Size(474, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+            var size = TextRenderer.MeasureText(line, Theme.Font(9.5f), new Size(474, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             card.Controls.Add(new Label
             {
                 Text = line, Font = Theme.Font(9.5f), ForeColor = Theme.Text, BackColor = Color.Transparent,
-                AutoSize = false, Bounds = new Rectangle(18, blockY, 476, ife.Height + 4)
+                AutoSize = false, Bounds = new Rectangle(18, blockY, 476, size.Height + 4)
             });
-            blockY += ife.Height + 10;
+            blockY += size.Height + 10;
         }
         // Card height is the last line's bottom plus 6 px of padding.
         card.Height = blockY + 6;
