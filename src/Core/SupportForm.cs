@@ -51,7 +51,7 @@ public static class SupportParser
                     if (label.Length == 0) continue;
                     var req = f.TryGetProperty("zorunlu", out var z) && z.ValueKind == JsonValueKind.True;
                     var max = f.TryGetProperty("sinir", out var mx) && mx.ValueKind == JsonValueKind.Number
-                              && mx.TryGetInt32(out var mi) ? Math.Clamp(mi, 1, 200) : 80;
+                              && mx.TryGetInt32(out var limit) ? Math.Clamp(limit, 1, 200) : 80;
                     fields.Add(new SupportField(key, label, req, max));
                 }
             }
@@ -73,7 +73,7 @@ public static class SupportParser
                 Description = Str(root, "aciklama", 300),
                 Fields = fields,
                 MinMessage = root.TryGetProperty("mesaj_en_az", out var me) && me.ValueKind == JsonValueKind.Number
-                              && me.TryGetInt32(out var mi2) ? Math.Clamp(mi2, 1, 200) : 10,
+                              && me.TryGetInt32(out var minMessage) ? Math.Clamp(minMessage, 1, 200) : 10,
                 AllowDiagnostics = root.TryGetProperty("tanilama", out var td) && td.ValueKind == JsonValueKind.True,
                 Question = q,
                 Token = tok,
@@ -166,7 +166,7 @@ public sealed class SupportService : IDisposable
             req.Headers.Add("X-AP-Asistan", "1");
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
             var body = await ReadLimitedAsync(resp, SupportParser.MaxBytes, ct);
-            var message2 = "";
+            var reply = "";
             var refresh = false;
             var ok = false;
             if (body != null)
@@ -177,9 +177,9 @@ public sealed class SupportService : IDisposable
                     var root = doc.RootElement;
                     if (root.ValueKind == JsonValueKind.Object)
                     {
-                        if (root.TryGetProperty("mesaj", out var m) && m.ValueKind == JsonValueKind.String) message2 = Clean(m.GetString());
+                        if (root.TryGetProperty("mesaj", out var m) && m.ValueKind == JsonValueKind.String) reply = Clean(m.GetString());
                         // When both are present, "hata" is read after "mesaj" and takes its place.
-                        if (root.TryGetProperty("hata", out var e) && e.ValueKind == JsonValueKind.String) message2 = Clean(e.GetString());
+                        if (root.TryGetProperty("hata", out var e) && e.ValueKind == JsonValueKind.String) reply = Clean(e.GetString());
                         ok = root.TryGetProperty("tamam", out var t) && t.ValueKind == JsonValueKind.True;
                         refresh = root.TryGetProperty("yenile", out var r) && r.ValueKind == JsonValueKind.True;
                     }
@@ -188,10 +188,10 @@ public sealed class SupportService : IDisposable
             }
             // Success needs both HTTP 200 and "tamam": true. Either one alone counts as a failure.
             if (resp.StatusCode == HttpStatusCode.OK && ok)
-                return new SupportResult(true, message2.Length > 0 ? message2 : "Bildiriminiz alındı.");
+                return new SupportResult(true, reply.Length > 0 ? reply : "Bildiriminiz alındı.");
             // A 422 always asks the caller to fetch the form again, even when the body does not
             // set "yenile".
-            return new SupportResult(false, message2.Length > 0 ? message2 : "Bildirim gönderilemedi (" + (int)resp.StatusCode + ").", refresh || resp.StatusCode == (HttpStatusCode)422);
+            return new SupportResult(false, reply.Length > 0 ? reply : "Bildirim gönderilemedi (" + (int)resp.StatusCode + ").", refresh || resp.StatusCode == (HttpStatusCode)422);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or IOException or UriFormatException)
         {
