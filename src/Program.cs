@@ -11,11 +11,10 @@ static class Program
     static void Main(string[] args)
     {
         // Mutex adı oturuma özgüdür (Local\).
-        var created = false;
         // Because the mutex is created already owned, `created` is true only for the first
         // process. The using block keeps the mutex alive for the whole message loop, so any later
         // launch sees `created` as false.
-        using (var mutex = new Mutex(true, "Local\\TebligatBarkodPc", out created))
+        using (var mutex = new Mutex(true, "Local\\TebligatBarkodPc", out var created))
         {
             if (!created)
             {
